@@ -541,7 +541,7 @@ namespace TorsaRa.Signaling
             try
             {
                 // The socket uses the "rtcweb" subprotocol, WebSocket version 13 and TLS 1.2.
-                _client = new WebSocket(WsUrl, "rtcweb", null, null, "", "", WebSocketVersion.V13, null, SslProtocols.Tls12, 0);
+                _client = new WebSocket(WsUrl, "rtcweb", null, null, "", "", WebSocketVersion.Rfc6455, null, SslProtocols.Tls12, 0);
 
                 _client.Opened += new EventHandler(Websocket_Opened);
                 _client.Error += Websocket_Error;
@@ -1704,6 +1704,7 @@ namespace TorsaRa.Signaling
 
         private void Websocket_MessageReceived(object sender, MessageReceivedEventArgs e)
         {
+            OnChannelMessage(e.Message);
             OnMessageReceived?.Invoke(sender, e.Message);
         }
 
@@ -1715,6 +1716,7 @@ namespace TorsaRa.Signaling
 
         private void Websocket_Opened(object sender, EventArgs e)
         {
+            OnChannelOpened();
             OnOpened?.Invoke(sender, e);
         }
 
