@@ -1,0 +1,142 @@
+namespace TorsaRa.Tests;
+
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using TorsaRa.Core.Custom;
+using TorsaRa.Core.Repository;
+using TorsaRa.Core.Signaling;
+using TorsaRa.Signaling;
+using TorsaRa.Stubs.Gateway;
+using TorsaRa.Stubs.WebRTC;
+using Xunit;
+
+/// <summary>
+/// The signaling jobs through real sockets on loopback, against the gateway and media-engine stand-ins.
+/// </summary>
+public sealed class CallTests : IDisposable
+{
+	private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
+	private readonly CallGateway gateway = new CallGateway(FreePort(), TimeSpan.FromMilliseconds(200));
+	private readonly CallRegisteredRepositoryService aliceLog = new CallRegisteredRepositoryService();
+	private readonly CallRegisteredRepositoryService bobLog = new CallRegisteredRepositoryService();
+
+	private string CallId => (string)this.Sent("rtc:bob", "ACCEPT")?["id"];
+
+	public void Dispose()
+	{
+		this.gateway.Dispose();
+	}
+
+	[Fact]
+	public void RegisterOpensTheChannelAndASecondConnectionOfTheSameUserIsRefused()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		Assert.True(alice.UserRegistered);
+		Assert.Equal("rtc:alice", (string)this.Sent("rtc:alice", "REGISTER")["userName"]);
+
+		var again = new SignalingService(new WebRTCService(), new CallRegisteredRepositoryService());
+		DisconnectedReason? closed = null;
+		again.OnClosed += (sender, e) => closed = e.DisconnectReason;
+		Assert.Equal(SignalingReturnCode.Ok, again.Register("alice", this.gateway.Url, "secret"));
+		this.WaitFor(() => closed != null);
+		Assert.Equal(DisconnectedReason.ServerDisconnect, closed);
+		Assert.False(again.UserRegistered);
+		Assert.True(alice.UserRegistered);
+	}
+
+	[Fact]
+	public void TheGatewaysKeepAliveIsAnsweredWithTheUser()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		this.WaitFor(() => this.Sent("rtc:alice", "KA") != null);
+		Assert.Equal("rtc:alice", (string)this.Sent("rtc:alice", "KA")["user"]);
+		Assert.Equal(SignalingState.Idle, alice.CurrentState);
+	}
+
+	[Fact]
+	public void OutgoingCallSendsTheRewrittenOfferAndConnectsOnTheAnswer()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		var connected = false;
+		alice.OnConnectedHandler += (sender, e) => connected = e;
+		Assert.Equal(SignalingReturnCode.InputInvalidParameters, alice.Call("", CallType.Both));
+
+		this.Connect(alice, bob);
+		Assert.Contains("profile-level-id=42e01e", (string)this.Sent("rtc:alice", "CALL")["sdp"]["sdp"]);
+		this.WaitFor(() => connected);
+		this.WaitFor(() => this.aliceLog.GetByCallId(this.CallId).Result?.Incoming == false);
+		Assert.Equal(SignalingReturnCode.OperationOccupied, alice.Call("bob", CallType.Both));
+	}
+
+	[Fact]
+	public void IncomingCallIsAcceptedThenAnswered()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		Assert.Equal(SignalingReturnCode.OperationDenied, bob.Answer());
+		string offerFrom = null;
+		bob.OnCallOfferEvent += (sender, e) => offerFrom = e.LocalUri;
+
+		this.Connect(alice, bob);
+		Assert.Equal("rtc:alice", offerFrom);
+		Assert.Equal("OperationAcceptedProvisional", (string)this.Sent("rtc:bob", "ACCEPT")["result"]);
+		Assert.Contains("m=video", (string)this.Sent("rtc:bob", "ANSWER")["sdp"]["sdp"]);
+		this.WaitFor(() => this.bobLog.GetByCallId(this.CallId).Result?.Incoming == true);
+	}
+
+	[Fact]
+	public void HangUpEndsTheCallOnBothSides()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		this.Connect(alice, bob);
+		string hungUp = null;
+		bob.OnHangUpHandler += (sender, e) => hungUp = e.Identifier;
+
+		Assert.Equal(SignalingReturnCode.Ok, alice.HangUp("done"));
+		this.WaitFor(() => hungUp != null && bob.CurrentState == SignalingState.Idle);
+		Assert.Equal(this.CallId, hungUp);
+		Assert.Equal(SignalingState.Idle, alice.CurrentState);
+		this.WaitFor(() => this.aliceLog.GetByCallId(this.CallId).Result.DateEnd != null);
+		this.WaitFor(() => this.bobLog.GetByCallId(this.CallId).Result.DateEnd != null);
+		Assert.Equal(SignalingReturnCode.OperationDenied, alice.HangUp());
+	}
+
+	private static int FreePort()
+	{
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
+	private SignalingService Join(string name, ICallRegisteredRepositoryService log)
+	{
+		var engine = new WebRTCService();
+		var service = new SignalingService(engine, log);
+		engine.Signaling = service;
+		Assert.Equal(SignalingReturnCode.Ok, service.Register(name, this.gateway.Url, "secret"));
+		this.WaitFor(() => service.CurrentState == SignalingState.Idle);
+		return service;
+	}
+
+	private void Connect(SignalingService caller, SignalingService callee)
+	{
+		callee.OnCallOfferEvent += (sender, e) => callee.Answer();
+		Assert.Equal(SignalingReturnCode.Ok, caller.Call(callee.UserName, CallType.Both));
+		this.WaitFor(() => caller.CurrentState == SignalingState.Connected && callee.CurrentState == SignalingState.Connected);
+	}
+
+	private JObject Sent(string user, string type)
+	{
+		return this.gateway.SentBy(user).LastOrDefault(message => (string)message["type"] == type);
+	}
+
+	private void WaitFor(Func<bool> condition)
+	{
+		Assert.True(SpinWait.SpinUntil(condition, Timeout));
+	}
+}
