@@ -1,4 +1,4 @@
-// Stand-in for the call gateway, which can't be had here: a WebSocket server on 127.0.0.1 (subprotocol rtcweb) that
+// Stand-in for the call gateway, which can't be had here: a WebSocket server on localhost (subprotocol rtcweb) that
 // registers users, relays calls and in-call messages between them, sends keep-alives and keeps what each user sent.
 namespace TorsaRa.Stubs.Gateway;
 
@@ -20,8 +20,9 @@ public sealed class CallGateway : IDisposable
 
 	public CallGateway(int port, TimeSpan keepAliveInterval)
 	{
-		this.Url = $"ws://127.0.0.1:{port}/";
-		this.listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+		// By name, not by address: WebSocket4Net's connect to an IP address misses a connect that completes at once.
+		this.Url = $"ws://localhost:{port}/";
+		this.listener.Prefixes.Add($"http://localhost:{port}/");
 		this.listener.Start();
 		this.keepAlive = new Timer(_ => this.SendToAll(new JObject { ["type"] = "KA" }), null, keepAliveInterval, keepAliveInterval);
 		_ = this.AcceptAsync();
