@@ -5,6 +5,7 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Media;
 using Android.Util;
+using Newtonsoft.Json.Linq;
 using TorsaRa.Core.Repository;
 using TorsaRa.Core.Signaling;
 using TorsaRa.Services.Platforms.Android;
@@ -42,6 +43,11 @@ Console.WriteLine($"alice: Call bob -> {alice.Call("bob", CallType.Both)}");
 SpinWait.SpinUntil(() => alice.CurrentState == SignalingState.Connected && bob.CurrentState == SignalingState.Connected, timeout);
 Console.WriteLine($"alice: state {alice.CurrentState}; bob: state {bob.CurrentState}");
 
+Console.WriteLine($"alice: SendDTMF 5 -> {alice.SendDTMF("5", 1500)}");
+Console.WriteLine($"alice: SendInfo MUTEON -> {alice.SendInfo("text/plain", "MUTEON")}");
+Console.WriteLine($"bob: SendMessage to alice -> {bob.SendMessage("rtc:alice", "text/plain", "see you soon")}");
+Thread.Sleep(500);
+
 Console.WriteLine($"alice: HangUp -> {alice.HangUp("call ended")}");
 SpinWait.SpinUntil(() => callId != "" && alice.CurrentState == SignalingState.Idle && bob.CurrentState == SignalingState.Idle, timeout);
 Console.WriteLine($"alice: state {alice.CurrentState}; bob: state {bob.CurrentState}");
@@ -49,6 +55,13 @@ foreach (var (name, log) in new[] { ("alice", aliceLog), ("bob", bobLog) })
 {
 	var call = await log.GetByCallId(callId);
 	Console.WriteLine($"{name}'s call log: call {call.Identifier}, {call.LocalUri} -> {call.RemoteUri}, incoming {call.Incoming}, {call.DateStart:T} to {call.DateEnd:T}");
+}
+
+foreach (var (name, service) in new[] { ("alice", alice), ("bob", bob) })
+{
+	Console.WriteLine($"{name}: DeRegisterUser -> {service.DeRegisterUser(name)}");
+	SpinWait.SpinUntil(() => !service.UserRegistered, timeout);
+	Console.WriteLine($"{name}: registered {service.UserRegistered}");
 }
 
 (SignalingService, CallRegisteredRepositoryService) Join(string name)
@@ -61,6 +74,14 @@ foreach (var (name, log) in new[] { ("alice", aliceLog), ("bob", bobLog) })
 	service.OnHangUpHandler += (sender, e) => Console.WriteLine($"{name}: hung up, call {e.Identifier}");
 	service.OnClosed += (sender, e) => Console.WriteLine($"{name}: channel closed, {e.DisconnectReason}");
 	service.OnException += (sender, e) => Console.WriteLine($"{name}: {e.Exception.Message}");
+	service.OnMuteHandler += (sender, e) => Console.WriteLine($"{name}: mute {(e.On ? "on" : "off")}");
+	service.OnMessageReceived += (sender, frame) =>
+	{
+		if ((string)JObject.Parse(frame)["type"] is "MESSAGE" or "DTMF")
+		{
+			Console.WriteLine($"{name}: received {frame}");
+		}
+	};
 	Console.WriteLine($"{name}: Register -> {service.Register(name, gateway.Url, "secret")}");
 	SpinWait.SpinUntil(() => service.CurrentState == SignalingState.Idle, timeout);
 	Console.WriteLine($"{name}: registered {service.UserRegistered}, state {service.CurrentState}");

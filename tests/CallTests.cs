@@ -1,5 +1,6 @@
 namespace TorsaRa.Tests;
 
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
@@ -102,6 +103,108 @@ public sealed class CallTests : IDisposable
 		this.WaitFor(() => this.aliceLog.GetByCallId(this.CallId).Result.DateEnd != null);
 		this.WaitFor(() => this.bobLog.GetByCallId(this.CallId).Result.DateEnd != null);
 		Assert.Equal(SignalingReturnCode.OperationDenied, alice.HangUp());
+	}
+
+	[Fact]
+	public void DeregisterSendsUnregAndTheGatewaysUnregClosesTheChannel()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		Assert.Equal(SignalingReturnCode.InputInvalidParameters, alice.DeRegisterUser("bob"));
+		Assert.Equal(SignalingReturnCode.Ok, alice.DeRegisterUser("alice"));
+		this.WaitFor(() => !alice.UserRegistered);
+		Assert.Equal("rtc:alice", (string)this.Sent("rtc:alice", "UNREG")["user"]);
+
+		DisconnectedReason? closed = null;
+		bob.OnClosed += (sender, e) => closed = e.DisconnectReason;
+		this.gateway.Send("rtc:bob", new UnregisterMessage { User = "rtc:bob" }.ToString());
+		this.WaitFor(() => closed == DisconnectedReason.ChannelClosed);
+		Assert.False(bob.UserRegistered);
+		Assert.False(bob.IsConnected);
+	}
+
+	[Fact]
+	public void InfoReachesTheOtherSideAsChatIdAndMute()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		Assert.Equal(SignalingReturnCode.OperationDenied, alice.SendInfo("text/plain", "MUTEON"));
+		this.Connect(alice, bob);
+		string chatId = null;
+		var mutes = new List<bool>();
+		bob.OnChatReadyHandler += (sender, e) => chatId = e.ChatID;
+		bob.OnMuteHandler += (sender, e) => mutes.Add(e.On);
+
+		Assert.Equal(SignalingReturnCode.Ok, alice.SendInfo("text/plain", "CHATID:42"));
+		Assert.Equal(SignalingReturnCode.Ok, alice.SendInfo("text/plain", "MUTEON"));
+		Assert.Equal(SignalingReturnCode.Ok, alice.SendInfo("text/plain", "MUTEOFF"));
+		this.WaitFor(() => mutes.Count == 2);
+		Assert.Equal("42", chatId);
+		Assert.Equal(new[] { true, false }, mutes);
+	}
+
+	[Fact]
+	public void MessageReachesTheUserItIsFor()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		var frames = new ConcurrentQueue<string>();
+		bob.OnMessageReceived += (sender, frame) => frames.Enqueue(frame);
+		Assert.Equal(SignalingReturnCode.InputInvalidParameters, alice.SendMessage("", "text/plain", "hello"));
+
+		Assert.Equal(SignalingReturnCode.Ok, alice.SendMessage("rtc:bob", "text/plain", "hello"));
+		this.WaitFor(() => frames.Any(frame => frame.Contains("\"MESSAGE\"")));
+		var message = JObject.Parse(frames.First(frame => frame.Contains("\"MESSAGE\"")));
+		Assert.Equal("rtc:alice", (string)message["localUri"]);
+		Assert.Equal("hello", (string)message["content"]);
+	}
+
+	[Fact]
+	public void DtmfReachesTheOtherSideWithLongDurationsCut()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		this.Connect(alice, bob);
+		Assert.Equal(SignalingReturnCode.InputInvalidParameters, alice.SendDTMF("X", 100));
+		Assert.Equal(SignalingReturnCode.InputInvalidParameters, alice.SendDTMF("12", 100));
+		var frames = new ConcurrentQueue<string>();
+		bob.OnMessageReceived += (sender, frame) => frames.Enqueue(frame);
+
+		Assert.Equal(SignalingReturnCode.Ok, alice.SendDTMF("5", 1500));
+		this.WaitFor(() => frames.Any(frame => frame.Contains("\"DTMF\"")));
+		var dtmf = JObject.Parse(frames.First(frame => frame.Contains("\"DTMF\"")));
+		Assert.Equal("5", (string)dtmf["digit"]);
+		Assert.Equal(100, (int)dtmf["duration"]);
+	}
+
+	[Fact]
+	public void UpdateDuringACallIsAnsweredWithAnUpdateAck()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		this.Connect(alice, bob);
+		var held = ((string)this.Sent("rtc:alice", "CALL")["sdp"]["sdp"]).Replace("a=sendrecv", "a=inactive");
+
+		this.gateway.Send("rtc:bob", new UpdateMessage { Id = "update-1", Sdp = held }.ToString());
+		this.WaitFor(() => this.Sent("rtc:bob", "UPDATEACK") != null);
+		var ack = this.Sent("rtc:bob", "UPDATEACK");
+		Assert.Equal("update-1", (string)ack["id"]);
+		Assert.Equal("Ok", (string)ack["result"]);
+		Assert.Contains("a=recvonly", (string)ack["sdp"]);
+		this.WaitFor(() => bob.CurrentState == SignalingState.Connected);
+	}
+
+	[Fact]
+	public void TheEnginesCandidateReachesTheGateway()
+	{
+		var alice = this.Join("alice", this.aliceLog);
+		var bob = this.Join("bob", this.bobLog);
+		this.Connect(alice, bob);
+		this.WaitFor(() => this.Sent("rtc:alice", "CANDIDATE") != null);
+		var candidate = this.Sent("rtc:alice", "CANDIDATE");
+		Assert.Equal(0, (int)candidate["label"]);
+		Assert.Equal("0", (string)candidate["id"]);
+		Assert.Contains("typ host", (string)candidate["candidate"]);
 	}
 
 	private static int FreePort()

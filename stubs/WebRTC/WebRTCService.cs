@@ -17,8 +17,6 @@ public class WebRTCService : IWebRTCService
 
 	public ISignalingService Signaling { get; set; }
 
-	public string RemoteDescription { get; private set; }
-
 	public void CreatePeerConnection()
 	{
 		this.peerConnection = true;
@@ -53,13 +51,12 @@ public class WebRTCService : IWebRTCService
 
 	public void SetRemoteDescription(SignalingSdpType type, string sdp)
 	{
-		this.RemoteDescription = sdp;
+		// No media flows, so the remote description changes nothing here.
 	}
 
 	public void HangUp()
 	{
 		this.peerConnection = false;
-		this.RemoteDescription = null;
 	}
 
 	private void Report(SignalingSdpType type, string media)

@@ -25,6 +25,7 @@ public class SignalingMessage
         this.Type = type;
     }
 
+    [JsonProperty(Order = -2)]
     public SignalingMessageType Type { get; set; }
 
     public override string ToString()
