@@ -4,11 +4,12 @@ using TorsaRa.Core.Custom;
 using TorsaRa.Core.Repository;
 using TorsaRa.Core.Signaling;
 using TorsaRa.Signaling;
+using TorsaRa.Stubs.WebRTC;
 using Xunit;
 
 public class SignalingServiceTests
 {
-	private readonly SignalingService service = new SignalingService(null, new CallRegisteredRepositoryService());
+	private readonly SignalingService service = new SignalingService(new WebRTCService(), new CallRegisteredRepositoryService());
 
 	[Fact]
 	public void RegisterRefusesAnEmptyNameAndAUrlThatIsNoWebSocket()
