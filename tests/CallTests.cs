@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using TorsaRa.Core.Custom;
 using TorsaRa.Core.Repository;
 using TorsaRa.Core.Signaling;
+using TorsaRa.Core.WebRTC;
 using TorsaRa.Signaling;
 using TorsaRa.Stubs.Gateway;
 using TorsaRa.Stubs.WebRTC;
@@ -69,6 +70,12 @@ public sealed class CallTests : IDisposable
 		this.WaitFor(() => connected);
 		this.WaitFor(() => this.aliceLog.GetByCallId(this.CallId).Result?.Incoming == false);
 		Assert.Equal(SignalingReturnCode.OperationOccupied, alice.Call("bob", CallType.Both));
+
+		var carol = new SignalingService(new OfferFails(), new CallRegisteredRepositoryService());
+		Assert.Equal(SignalingReturnCode.Ok, carol.Register("carol", this.gateway.Url, "secret"));
+		this.WaitFor(() => carol.CurrentState == SignalingState.Idle);
+		Assert.NotEqual(SignalingReturnCode.Ok, carol.Call("bob", CallType.Both));
+		Assert.Equal(SignalingState.Idle, carol.CurrentState);
 	}
 
 	[Fact]
@@ -205,6 +212,32 @@ public sealed class CallTests : IDisposable
 		Assert.Equal(0, (int)candidate["label"]);
 		Assert.Equal("0", (string)candidate["id"]);
 		Assert.Contains("typ host", (string)candidate["candidate"]);
+	}
+
+	private sealed class OfferFails : IWebRTCService
+	{
+		public void CreatePeerConnection()
+		{
+		}
+
+		public bool CreateOffer(ref string error)
+		{
+			error = "no camera";
+			return false;
+		}
+
+		public bool CreateAnswer(string sdp, ref string error)
+		{
+			return false;
+		}
+
+		public void SetRemoteDescription(SignalingSdpType type, string sdp)
+		{
+		}
+
+		public void HangUp()
+		{
+		}
 	}
 
 	private static int FreePort()

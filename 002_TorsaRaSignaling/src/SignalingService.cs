@@ -540,6 +540,8 @@ namespace TorsaRa.Signaling
             var result = false;
             try
             {
+                // A socket that is still open is closed first, as a deregistration.
+                this.UserUnregistered();
                 // The socket uses the "rtcweb" subprotocol, WebSocket version 13 and TLS 1.2.
                 _client = new WebSocket(WsUrl, "rtcweb", null, null, "", "", WebSocketVersion.Rfc6455, null, SslProtocols.Tls12, 0);
 
@@ -588,9 +590,8 @@ namespace TorsaRa.Signaling
             var result = false;
             // Only one peer connection per call. The started flag is cleared by ResetCallFlags or
             // CleanSession.
-            if (!this.started && this.ChannelReady)
+            if (!this.started && this.ChannelReady && this.CreatePeerConnection())
             {
-                this.CreatePeerConnection();
                 this.started = true;
                 result = true;
             }
@@ -601,15 +602,17 @@ namespace TorsaRa.Signaling
         /// <summary>
         /// Create a new peer connection to hadle webrtc functionality
         /// </summary>
-        private void CreatePeerConnection()
+        private bool CreatePeerConnection()
         {
             try
             {
                 _webRTCService.CreatePeerConnection();
+                return true;
             }
             catch (Exception ex)
             {
-
+                OnException?.Invoke(this, new ExceptionEventArgs() { Exception = ex });
+                return false;
             }
         }
 
@@ -618,12 +621,12 @@ namespace TorsaRa.Signaling
         /// </summary>
         string InsertVPXfmtp(JObject sdp, string max_fr, string max_fs)
         {
-            var VP8 = @"/(a=rtpmap:(\d*) VP8\/90000\r\n)/";
-            var VP9 = @"/(a=rtpmap:(\d*) VP9\/90000\r\n)/";
+            // The SDP is read from the JSON text, where its line ends stand escaped as \r\n.
+            var VP8 = @"(a=rtpmap:(\d*) VP8/90000\\r\\n)";
+            var VP9 = @"(a=rtpmap:(\d*) VP9/90000\\r\\n)";
 
-            return sdp.ToString()
-              .Replace(VP8, "$1a=fmtp:$2 max-fr=" + max_fr + "; max-fs=" + max_fs + "\r\n")
-              .Replace(VP9, "$1a=fmtp:$2 max-fr=" + max_fr + "; max-fs=" + max_fs + "\r\n");
+            var text = Regex.Replace(sdp.ToString(), VP8, "$1a=fmtp:$2 max-fr=" + max_fr + "; max-fs=" + max_fs + @"\r\n");
+            return Regex.Replace(text, VP9, "$1a=fmtp:$2 max-fr=" + max_fr + "; max-fs=" + max_fs + @"\r\n");
         }
 
         string ReorderCodecs(string[] codecs, string sdp_in)
@@ -907,6 +910,7 @@ namespace TorsaRa.Signaling
             {
                 // Handlers are detached before Close, so only Closed can still fire. Closed is
                 // left attached and calls back into here, where the ChannelReady check stops it.
+                // Websocket_Closed ignores a socket that Register has replaced since.
                 this._client.Opened -= Websocket_Opened;
                 this._client.Error -= Websocket_Error;
                 this._client.MessageReceived -= Websocket_MessageReceived;
@@ -952,14 +956,18 @@ namespace TorsaRa.Signaling
                 {
                     var callMessage = JsonConvert.DeserializeObject<OfferMessage>(serializedMessage);
                     // The stored offer is replaced before the state change, because the Calling__
-                    // and Answering branches read callOfferMsg.
+                    // and Answering branches read callOfferMsg. A refused offer gives it back.
+                    var currentOffer = callOfferMsg;
                     callOfferMsg = callMessage;
-                    this.StateTransition(SignalingState.Calling__);
+                    var accepted = this.StateTransition(SignalingState.Calling__);
+                    if (!accepted)
+                        callOfferMsg = currentOffer;
 
                     // The log record is added only if no record has that id yet, so RINGING and
                     // CALL for the same call do not create duplicates.
                     RegisterCallRinging(callMessage.Id, callMessage.LocalUri, callMessage.RemoteUri);
-                    _currentCallId = callMessage.Id;
+                    if (accepted)
+                        _currentCallId = callMessage.Id;
 
                 }
                 else
@@ -1043,11 +1051,10 @@ namespace TorsaRa.Signaling
                                     if (signaling.Type == SignalingMessageType.INFO)
                 {
                     var msginfo = JsonConvert.DeserializeObject<InfoMessage>(serializedMessage);
-                    if (msginfo != null)
+                    if (msginfo?.Content != null)
                     {
                         // A content of "CHATID:x" raises the chat event with the text after the
                         // first colon. If no colon is present, the index error is swallowed.
-                        // Content must not be null.
                         if (msginfo.Content.ToUpper().StartsWith("CHATID"))
                         {
                             try
@@ -1228,7 +1235,8 @@ namespace TorsaRa.Signaling
                 this.CallSession.UserContentType = contentType;
                 this.CallSession.UserContent = content;
             }
-            // The Calling transition only succeeds from Idle or Transfered with a ready channel.
+            // The Calling transition only succeeds from Idle or Transfered with a ready channel
+            // and an offer made.
             // Every other failure is reported as occupied.
             if (!this.StateTransition(SignalingState.Calling))
             {
@@ -1452,9 +1460,9 @@ namespace TorsaRa.Signaling
                 case SignalingState.Calling:
                     if (signalingState == SignalingState.Idle || signalingState == SignalingState.Transfered)
                     {
-                        // ConnectStart fails unless the channel is ready and no peer connection
-                        // was started. In that case result stays false, and the state remains Idle
-                        // or Transfered.
+                        // ConnectStart fails unless the channel is ready, no peer connection
+                        // was started and the engine makes one. In that case result stays false,
+                        // and the state remains Idle or Transfered.
                         result = this.ConnectStart();
                         if (!result)
                         {
@@ -1463,8 +1471,14 @@ namespace TorsaRa.Signaling
                         this.isCaller = true;
                         // DoCall runs before currentState becomes Calling. A failed offer
                         // therefore hangs up from the previous state, unless maskEvents is set, in
-                        // which case it sends a failed update acknowledgement instead.
+                        // which case it sends a failed update acknowledgement instead. The hangup
+                        // clears started and leaves Idle, so the transition fails.
                         this.DoCall();
+                        if (!this.started)
+                        {
+                            result = false;
+                            break;
+                        }
                         this.currentState = newState;
                         break;
                     }
@@ -1693,6 +1707,8 @@ namespace TorsaRa.Signaling
 
         private void Websocket_Closed(object sender, EventArgs e)
         {
+            if (sender != this._client)
+                return;
             OnChannelClosed();
             OnClosed?.Invoke(sender, new DisconnectReasonEventArgs()
             {
