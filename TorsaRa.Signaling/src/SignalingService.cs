@@ -512,7 +512,6 @@ namespace TorsaRa.Signaling
 
         public SignalingReturnCode Initialize()
         {
-            var result = SignalingReturnCode.Ok;
             if (!this.userRegistered)
                 return SignalingReturnCode.UserAccountNotRegistered;
             // Initialize only works straight after registration, when REGACK has set the state to
@@ -520,11 +519,8 @@ namespace TorsaRa.Signaling
             if (this.currentState != SignalingState.Other)
                 return SignalingReturnCode.OperationDenied;
             
-            if (result == SignalingReturnCode.Ok)
-            {
-                this.StateTransition(SignalingState.Idle);
-            }
-            return result;
+            this.StateTransition(SignalingState.Idle);
+            return SignalingReturnCode.Ok;
         }
 
 
@@ -545,7 +541,7 @@ namespace TorsaRa.Signaling
                 // The socket uses the "rtcweb" subprotocol, WebSocket version 13 and TLS 1.2.
                 _client = new WebSocket(WsUrl, "rtcweb", null, null, "", "", WebSocketVersion.Rfc6455, null, SslProtocols.Tls12, 0);
 
-                _client.Opened += new EventHandler(Websocket_Opened);
+                _client.Opened += Websocket_Opened;
                 _client.Error += Websocket_Error;
                 _client.MessageReceived += Websocket_MessageReceived;
                 _client.Closed += Websocket_Closed;

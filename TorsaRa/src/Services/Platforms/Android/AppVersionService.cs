@@ -12,9 +12,7 @@ public class AppVersionService: IAppVersionService
 		{
 			var context = Application.Context;
 			var info = context.PackageManager.GetPackageInfo(context.PackageName, 0);
-			var versionCode = info.VersionCode;
-
-			return versionCode;
+			return info.VersionCode;
 		}
 		catch
 		{
@@ -30,9 +28,7 @@ public class AppVersionService: IAppVersionService
 		{
 			var context = Application.Context;
 			var info = context.PackageManager.GetPackageInfo(context.PackageName, 0);
-			var version = info.VersionName;
-
-			return version;
+			return info.VersionName;
 		}
 		catch
 		{
