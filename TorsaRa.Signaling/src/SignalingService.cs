@@ -1037,8 +1037,8 @@ namespace TorsaRa.Signaling
                 else
                                     if (signaling.Type == SignalingMessageType.UNREGACK)
                 {
-                    var reslut = JsonConvert.DeserializeObject<UnregisterACKMessage>(serializedMessage);
-                    if (reslut.Result == SignalingReturnCode.Ok)
+                    var unregAck = JsonConvert.DeserializeObject<UnregisterACKMessage>(serializedMessage);
+                    if (unregAck.Result == SignalingReturnCode.Ok)
                     {
                         userRegistered = false;
                     }

@@ -12,7 +12,7 @@ public class SpeakerService: ISpeakerService
 {
 	public bool TurnOFF()
 	{
-		bool _isSpeakerEnable = false;
+		bool switched = false;
 		try
 		{
 			AudioManager audioManager = (AudioManager)Application.Context.GetSystemService(global::Android.Content.Context.AudioService);
@@ -21,29 +21,29 @@ public class SpeakerService: ISpeakerService
 			audioManager.Mode = Mode.InCommunication;
 			audioManager.SpeakerphoneOn = false;
 			// True only means no exception was thrown, not that the speaker state changed.
-			_isSpeakerEnable = true;
+			switched = true;
 		}
 		catch (Exception ex)
 		{
 		}
 
-		return _isSpeakerEnable;
+		return switched;
 	}
 
 	public bool TurnON()
 	{
-		bool _isSpeakerEnable = false;
+		bool switched = false;
 		try
 		{
 			AudioManager audioManager = (AudioManager)Application.Context.GetSystemService(global::Android.Content.Context.AudioService);
 			audioManager.Mode = Mode.InCommunication;
 			audioManager.SpeakerphoneOn = true;
-			_isSpeakerEnable = true;
+			switched = true;
 		}
 		catch (Exception ex)
 		{
 		}
 
-		return _isSpeakerEnable;
+		return switched;
 	}
 }
